@@ -41,10 +41,10 @@ namespace Tallavel.AgentShell
         public static AgentShellRunner Runner { get; private set; }
 
         /// <summary>
-        /// HasRunner reads Runner once for the null test and again for IsRunning, so an Unloaded
-        /// that clears Runner between the two reads can surface as an exception here.
+        /// HasRunner reads Runner once into a local, so an Unloaded that clears Runner meanwhile
+        /// cannot surface as an exception here.
         /// </summary>
-        public static bool HasRunner { get { return Runner != null && Runner.IsRunning; } }
+        public static bool HasRunner { get { var runner = Runner; return runner != null && runner.IsRunning; } }
 
         public object Run(AgentShellOptions options)
         {

@@ -70,7 +70,7 @@ namespace Tallavel.AgentShell
                 {
                     // A null message means the command line carries nothing to forward, so this
                     // launch exits without touching the pipe.
-                    PipeMessage message2 = CommandLineOptions.ToPipeMessage();
+                    PipeMessage message2 = CommandLineOptions?.ToPipeMessage();
                     if (message2 == null)
                     {
                         return;
