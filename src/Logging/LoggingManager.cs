@@ -26,7 +26,7 @@ namespace Tallavel.Logging
         public static void SetupLogging(string fileName, bool logToConsole)
         {
             var config = new LoggingConfiguration();
-            config.AddRuleForAllLevels(new FileTarget("file") { FileName = fileName });
+            config.AddRuleForAllLevels(new FileTarget("file") { FileName = fileName, KeepFileOpen = false });
             if (logToConsole)
             {
                 config.AddRuleForAllLevels(new ConsoleTarget("console"));
