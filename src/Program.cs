@@ -70,15 +70,15 @@ namespace Tallavel.AgentShell
                 {
                     // A null message means the command line carries nothing to forward, so this
                     // launch exits without touching the pipe.
-                    PipeMessage message2 = CommandLineOptions?.ToPipeMessage();
-                    if (message2 == null)
+                    PipeMessage pipeMessage = CommandLineOptions?.ToPipeMessage();
+                    if (pipeMessage == null)
                     {
                         return;
                     }
 
-                    _logger.Info("Found Command '{0}' to pipe to singleton instance", message2.Command);
+                    _logger.Info("Found Command '{0}' to pipe to singleton instance", pipeMessage.Command);
 
-                    new PipeWriter("agent_shell_pipe", false).Write(message2);
+                    new PipeWriter("agent_shell_pipe", false).Write(pipeMessage);
 
                     // We need this sleep for the message to be read by the pipe server
                     Thread.Sleep( TimeSpan.FromSeconds(1));
