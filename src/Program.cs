@@ -24,8 +24,7 @@ namespace Tallavel.AgentShell
         static void Main()
         {
             SetupLogging();
-            string message = LoggingManager.GetMajorEventLogMessageStarting("AgentShell");
-            _logger.Info(message);
+            _logger.Info(LoggingManager.GetMajorEventLogMessageStarting("AgentShell"));
 
             // Setup variables
             bool firstInstance = false;
@@ -99,8 +98,7 @@ namespace Tallavel.AgentShell
                     _singletonMutex = null;
                 }
 
-                message = LoggingManager.GetMajorEventLogMessageEnding("AgentShell");
-                _logger.Info(message);
+                _logger.Info(LoggingManager.GetMajorEventLogMessageEnding("AgentShell"));
                 StopLogging();
             }
         }
